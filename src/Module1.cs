@@ -37,11 +37,15 @@ internal partial class Module1
   [FixedAddressValueType]
   internal static uint __exit_list_size_app_domain;
 
+  /// <summary>
+  /// The exit list pointers are typed void*: Mono cannot lay out a field or local whose type is a
+  /// pointer to a function pointer.
+  /// </summary>
   [FixedAddressValueType]
-  internal unsafe static delegate*<void>* __onexitbegin_app_domain;
+  internal unsafe static void* __onexitbegin_app_domain;
 
   [FixedAddressValueType]
-  internal unsafe static delegate*<void>* __onexitend_app_domain;
+  internal unsafe static void* __onexitend_app_domain;
 
   [FixedAddressValueType]
   internal unsafe static void* ManagedHandle;
@@ -53,119 +57,85 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* _getFiberPtrId();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern void _amsg_exit(int p0);
 
   [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void __security_init_cookie();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern void Sleep(uint p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern void ReportFatalErrorWithException(string p0, Exception p1);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern void ReportFatalError(string p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern void FlushNativeState();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern void ReportNestedError(Exception p0, Exception p1);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern void RegisterUnloadHandler(EventHandler p0);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern void _cexit();
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void* _encode_pointer(void* p0);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void* _decode_pointer(void* p0);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void* _encoded_null();
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void DestroyStdObject(std.StdObject* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void* AllocateNative(uint p0);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void delete(void* p0);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void FreeNativeBuffer(void* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.exception* ChainException(std.exception* p0, std.exception* p1);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void ReleaseException(std.exception* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern void terminate();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void DeleteCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void SysFreeString(char* p0);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe uint SysStringByteLen(char* p0);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* LockResource(void* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe int memcpy_s(void* p0, uint p1, void* p2, uint p3);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe uint SizeofResource(HINSTANCE__* p0, HRSRC__* p1);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-  public static extern unsafe char* SysAllocStringByteLen(sbyte* p0, uint p1);
-
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe int InterlockedDecrement(int* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe int InterlockedIncrement(int* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* LoadResource(HINSTANCE__* p0, HRSRC__* p1);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe HRSRC__* FindResourceW(HINSTANCE__* p0, char* p1, char* p2);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe HRSRC__* FindResourceExW(HINSTANCE__* p0, char* p1, char* p2, ushort p3);
 
   [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe HINSTANCE__* GetResourceModule(ATL.CAtlBaseModule* p0, int p1);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe int memmove_s(void* p0, uint p1, void* p2, uint p3);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe char* SysAllocString(char* p0);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-  [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe WpfUtils.CRectF* SetRectF(WpfUtils.CRectF* p0, float p1, float p2, float p3, float p4);
+  public static unsafe WpfUtils.CRectF* SetRectF(WpfUtils.CRectF* p0, float p1, float p2, float p3, float p4)
+  {
+    p0->X = p1;
+    p0->Y = p2;
+    p0->Width = p3;
+    p0->Height = p4;
+    return p0;
+  }
 
   [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
@@ -175,17 +145,22 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe float GetRectHeight(WpfUtils.CRectF* p0);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-  [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe WpfUtils.WpfFormattedText* SetFormattedTextImpl(WpfUtils.WpfFormattedText* p0, WpfUtils.Impl.WpfFormattedTextImpl* p1);
+  public static unsafe WpfUtils.WpfFormattedText* SetFormattedTextImpl(WpfUtils.WpfFormattedText* p0, WpfUtils.Impl.WpfFormattedTextImpl* p1)
+  {
+    *(int*)p0 = (int)p1;
+    return p0;
+  }
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-  [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe WpfUtils.Impl.WpfFormattedTextImpl* GetFormattedTextImpl(WpfUtils.WpfFormattedText* p0);
+  public static unsafe WpfUtils.Impl.WpfFormattedTextImpl* GetFormattedTextImpl(WpfUtils.WpfFormattedText* p0)
+  {
+    return (WpfUtils.Impl.WpfFormattedTextImpl*)*(int*)p0;
+  }
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-  [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe WpfUtils.WpfTextSelection* SetTextSelectionImpl(WpfUtils.WpfTextSelection* p0, WpfUtils.Impl.WpfTextSelectionImpl* p1);
+  public static unsafe WpfUtils.WpfTextSelection* SetTextSelectionImpl(WpfUtils.WpfTextSelection* p0, WpfUtils.Impl.WpfTextSelectionImpl* p1)
+  {
+    *(int*)p0 = (int)p1;
+    return p0;
+  }
 
   [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
@@ -195,31 +170,31 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* CreateTextCallback(WpfUtils.WpfTextCallback* p0, uint p1);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern void DebugBreak();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern int __CxxQueryExceptionSize();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe int __CxxDetectRethrow(void* p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern int _purecall();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* AllocateNativeArray(uint p0);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe Gdiplus.Status GdipClonePath(Gdiplus.GpPath* p0, Gdiplus.GpPath** p1);
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -552,9 +527,9 @@ internal partial class Module1
     int result = 0;
     if (EnterAndCheckInit() == value)
     {
-      // 128 bytes hold 32 entries of 4 bytes each, matching ExitListSize. The begin pointer is
+      // Room for 32 entries of one pointer each, matching ExitListSize. The begin pointer is
       // stored encoded, and begin equal to end marks an empty list.
-      IntPtr intPtr = Marshal.AllocHGlobal(128);
+      IntPtr intPtr = Marshal.AllocHGlobal(32 * sizeof(void*));
       OnExitBegin = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
       OnExitEnd = OnExitBegin;
       ExitListSize = 32u;
@@ -573,7 +548,7 @@ internal partial class Module1
     bool value = true;
     if (EnterAndCheckInit() == value)
     {
-      IntPtr intPtr = Marshal.AllocHGlobal(128);
+      IntPtr intPtr = Marshal.AllocHGlobal(32 * sizeof(void*));
       __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
       __onexitend_app_domain = __onexitbegin_app_domain;
       __exit_list_size_app_domain = 32u;

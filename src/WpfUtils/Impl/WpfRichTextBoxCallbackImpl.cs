@@ -3,7 +3,7 @@ using Prognoz.P5.WPF.Utils.Text;
 
 namespace WpfUtils.Impl
 {
-	internal class WpfRichTextBoxCallbackImpl : WpfTextCallback
+	internal class WpfRichTextBoxCallbackImpl : Prognoz.P5.WPF.Utils.Text.WpfTextCallback
 	{
 		unsafe private WpfRichTextBoxImpl* richTextBox;
 
