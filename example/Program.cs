@@ -40,7 +40,7 @@ internal static unsafe class Program
     var editor = new WpfSimpleTextEditor();
     WpfSimpleTextEditorImpl* editorImpl = Module1.ConstructSimpleTextEditor((WpfSimpleTextEditorImpl*)Module1.AllocateNative(12u), editor);
     Module1.SetEditorText(editorImpl, wrapper);
-    Module1.RunEditorCommandFive(editorImpl);
+    Module1.RunEditorPaste(editorImpl);
     WpfUtils.WpfFormattedText* taken = Module1.CreateEditorFormattedText(editorImpl);
     Console.WriteLine($"editor: ran {string.Join(", ", editor.ExecutedCommands)}; its text taken back as a new formatted text of font size {Module1.GetFormattedTextFontSize(Module1.GetFormattedTextImpl(taken))}; selection wrapper at 0x{(int)Module1.GetEditorSelection(editorImpl):X8}");
 

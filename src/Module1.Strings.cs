@@ -48,7 +48,7 @@ internal partial class Module1
   /// <summary>
   /// The data an assignment shares: the same header, with one more reference.
   /// </summary>
-  internal unsafe static ATL.CStringData* kv(int data)
+  internal unsafe static ATL.CStringData* AddStringDataReference(int data)
   {
     Interlocked.Increment(ref ((ATL.CStringData*)data)->ReferenceCount);
     return (ATL.CStringData*)data;

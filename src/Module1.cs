@@ -288,9 +288,9 @@ internal partial class Module1
     {
       // The count is decided before the callback runs, so whether all domains are torn down does
       // not depend on what the callback does.
-      bool flag = Interlocked.Decrement(ref DomainCount) == 0;
+      bool lastDomain = Interlocked.Decrement(ref DomainCount) == 0;
       _app_exit_callback();
-      if (flag)
+      if (lastDomain)
       {
         UninitializeAllDomains();
       }
@@ -309,9 +309,9 @@ internal partial class Module1
     {
       // Only the call that brings DomainCount to zero tears down all domains, and it does so after
       // the exit callback.
-      bool num = Interlocked.Decrement(ref DomainCount) == 0;
+      bool lastDomain = Interlocked.Decrement(ref DomainCount) == 0;
       InvokeAppExitCallback();
-      if (num)
+      if (lastDomain)
       {
         UninitializeAllDomains();
       }
@@ -1278,35 +1278,35 @@ internal partial class Module1
     ((WpfSimpleTextEditor)val.Target).LockMouseWheel = Value;
   }
 
-  internal unsafe static void RunEditorCommandZero(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
+  internal unsafe static void RunEditorUndo(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
   {
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
     ((WpfSimpleTextEditor)val.Target).ExecuteCommand(ApplicationCommand.Undo);
   }
 
-  internal unsafe static void RunEditorCommandOne(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
+  internal unsafe static void RunEditorRedo(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
   {
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
     ((WpfSimpleTextEditor)val.Target).ExecuteCommand(ApplicationCommand.Redo);
   }
 
-  internal unsafe static void RunEditorCommandThree(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
+  internal unsafe static void RunEditorCut(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
   {
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
     ((WpfSimpleTextEditor)val.Target).ExecuteCommand(ApplicationCommand.Cut);
   }
 
-  internal unsafe static void RunEditorCommandFour(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
+  internal unsafe static void RunEditorCopy(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
   {
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
     ((WpfSimpleTextEditor)val.Target).ExecuteCommand(ApplicationCommand.Copy);
   }
 
-  internal unsafe static void RunEditorCommandFive(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
+  internal unsafe static void RunEditorPaste(WpfUtils.Impl.WpfSimpleTextEditorImpl* t)
   {
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;

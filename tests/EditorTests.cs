@@ -10,11 +10,11 @@ public unsafe class EditorTests
     var editor = new WpfSimpleTextEditor();
     WpfSimpleTextEditorImpl* t = Module1.ConstructSimpleTextEditor((WpfSimpleTextEditorImpl*)Module1.AllocateNative(12u), editor);
 
-    Module1.RunEditorCommandZero(t);
-    Module1.RunEditorCommandOne(t);
-    Module1.RunEditorCommandThree(t);
-    Module1.RunEditorCommandFour(t);
-    Module1.RunEditorCommandFive(t);
+    Module1.RunEditorUndo(t);
+    Module1.RunEditorRedo(t);
+    Module1.RunEditorCut(t);
+    Module1.RunEditorCopy(t);
+    Module1.RunEditorPaste(t);
     Assert.Equal(new[] { ApplicationCommand.Undo, ApplicationCommand.Redo, ApplicationCommand.Cut, ApplicationCommand.Copy, ApplicationCommand.Paste }, editor.ExecutedCommands.ToArray());
 
     var text = new FormattedText("hello");
