@@ -523,14 +523,13 @@ internal partial class Module1
   [DebuggerStepThrough]
   internal unsafe static int _initatexit_m()
   {
-    bool value = true;
     int result = 0;
-    if (EnterAndCheckInit() == value)
+    if (EnterAndCheckInit())
     {
       // Room for 32 entries of one pointer each, matching ExitListSize. The begin pointer is
       // stored encoded, and begin equal to end marks an empty list.
       IntPtr intPtr = Marshal.AllocHGlobal(32 * sizeof(void*));
-      OnExitBegin = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+      OnExitBegin = _encode_pointer(intPtr.ToPointer());
       OnExitEnd = OnExitBegin;
       ExitListSize = 32u;
       result = 1;
@@ -545,11 +544,10 @@ internal partial class Module1
   [DebuggerStepThrough]
   internal unsafe static int _initatexit_app_domain()
   {
-    bool value = true;
-    if (EnterAndCheckInit() == value)
+    if (EnterAndCheckInit())
     {
       IntPtr intPtr = Marshal.AllocHGlobal(32 * sizeof(void*));
-      __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+      __onexitbegin_app_domain = _encode_pointer(intPtr.ToPointer());
       __onexitend_app_domain = __onexitbegin_app_domain;
       __exit_list_size_app_domain = 32u;
     }
@@ -582,13 +580,12 @@ internal partial class Module1
   [SpecialName]
   internal unsafe static ATL.CComBSTR* AssignBstr(ATL.CComBSTR* t, ATL.CComBSTR* src)
   {
-    uint num = (uint)(*(int*)src);
-    char* ptr = ((num == 0) ? null : SysAllocStringByteLen((sbyte*)num, SysStringByteLen((char*)num)));
-    *(int*)t = (int)ptr;
-    char* ptr2 = ptr;
+    uint source = (uint)(*(int*)src);
+    char* copy = ((source == 0) ? null : SysAllocStringByteLen((sbyte*)source, SysStringByteLen((char*)source)));
+    *(int*)t = (int)copy;
     // Out of memory is raised only when a non-null source failed to copy. The null result has
     // already been written to t by this point.
-    if ((byte)((*(int*)src != 0) ? 1 : 0) != 0 && (byte)((ptr2 == null) ? 1 : 0) != 0)
+    if (*(int*)src != 0 && copy == null)
     {
       ThrowHResult(-2147024882);
     }
@@ -682,7 +679,7 @@ internal partial class Module1
     }
     // A count above 1 at header+12 hands the buffer to ForkStringBuffer with the adjusted length;
     // in-place growth happens only when the count is 0 or 1.
-    if ((byte)((*(int*)(num + 12) > 1) ? 1 : 0) != 0)
+    if (*(int*)(num + 12) > 1)
     {
       ForkStringBuffer(t, nLength);
       return;
