@@ -128,13 +128,13 @@ internal partial class Module1
   [MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
   public static extern unsafe char* SysAllocString(char* p0);
 
-  public static unsafe WpfUtils.CRectF* SetRectF(WpfUtils.CRectF* p0, float p1, float p2, float p3, float p4)
+  public static unsafe WpfUtils.CRectF* SetRectF(WpfUtils.CRectF* rect, float x, float y, float width, float height)
   {
-    p0->X = p1;
-    p0->Y = p2;
-    p0->Width = p3;
-    p0->Height = p4;
-    return p0;
+    rect->X = x;
+    rect->Y = y;
+    rect->Width = width;
+    rect->Height = height;
+    return rect;
   }
 
   [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -145,21 +145,21 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe float GetRectHeight(WpfUtils.CRectF* p0);
 
-  public static unsafe WpfUtils.WpfFormattedText* SetFormattedTextImpl(WpfUtils.WpfFormattedText* p0, WpfUtils.Impl.WpfFormattedTextImpl* p1)
+  public static unsafe WpfUtils.WpfFormattedText* SetFormattedTextImpl(WpfUtils.WpfFormattedText* text, WpfUtils.Impl.WpfFormattedTextImpl* impl)
   {
-    *(int*)p0 = (int)p1;
-    return p0;
+    *(int*)text = (int)impl;
+    return text;
   }
 
-  public static unsafe WpfUtils.Impl.WpfFormattedTextImpl* GetFormattedTextImpl(WpfUtils.WpfFormattedText* p0)
+  public static unsafe WpfUtils.Impl.WpfFormattedTextImpl* GetFormattedTextImpl(WpfUtils.WpfFormattedText* text)
   {
-    return (WpfUtils.Impl.WpfFormattedTextImpl*)*(int*)p0;
+    return (WpfUtils.Impl.WpfFormattedTextImpl*)*(int*)text;
   }
 
-  public static unsafe WpfUtils.WpfTextSelection* SetTextSelectionImpl(WpfUtils.WpfTextSelection* p0, WpfUtils.Impl.WpfTextSelectionImpl* p1)
+  public static unsafe WpfUtils.WpfTextSelection* SetTextSelectionImpl(WpfUtils.WpfTextSelection* selection, WpfUtils.Impl.WpfTextSelectionImpl* impl)
   {
-    *(int*)p0 = (int)p1;
-    return p0;
+    *(int*)selection = (int)impl;
+    return selection;
   }
 
   [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -670,22 +670,22 @@ internal partial class Module1
     // The buffer header sits 16 bytes before the character pointer. The word at header+4 sets a
     // floor for the request, header+8 is compared as the capacity, and header+12 decides between
     // forking and growing in place.
-    int num = *(int*)t - 16;
-    int num2 = *(int*)(num + 4);
+    int header = *(int*)t - 16;
+    int length = *(int*)(header + 4);
     // The request is raised to the value at header+4, so it never falls below that value.
-    if (num2 > nLength)
+    if (length > nLength)
     {
-      nLength = num2;
+      nLength = length;
     }
     // A count above 1 at header+12 hands the buffer to ForkStringBuffer with the adjusted length;
     // in-place growth happens only when the count is 0 or 1.
-    if (*(int*)(num + 12) > 1)
+    if (*(int*)(header + 12) > 1)
     {
       ForkStringBuffer(t, nLength);
       return;
     }
-    int num3 = *(int*)(num + 8);
-    if (num3 >= nLength)
+    int capacity = *(int*)(header + 8);
+    if (capacity >= nLength)
     {
       return;
     }
@@ -693,21 +693,21 @@ internal partial class Module1
     // below the request. Examples: capacity 100 asked for 150 grows to 200; capacity 1024 doubles
     // to 2048; capacity 2000 asked for 2100 grows to 3024; capacity 2000 asked for 5000 grows to
     // exactly 5000.
-    int num4 = num3;
-    if (num4 > 1024)
+    int newCapacity = capacity;
+    if (newCapacity > 1024)
     {
-      num4 += 1024;
+      newCapacity += 1024;
     }
     else
     {
-      num4 <<= 1;
+      newCapacity <<= 1;
     }
-    if (num4 < nLength)
+    if (newCapacity < nLength)
     {
-      num4 = nLength;
+      newCapacity = nLength;
     }
 
-    GrowStringBuffer(t, num4);
+    GrowStringBuffer(t, newCapacity);
   }
 
   /// <summary>
@@ -925,11 +925,11 @@ internal partial class Module1
     format.Foreground = foreground;
   }
 
-  internal unsafe static void ClearFormattedTextInlineProperty(WpfUtils.Impl.WpfFormattedTextImpl* t, WpfUtils.WpfFormatProperty property__)
+  internal unsafe static void ClearFormattedTextInlineProperty(WpfUtils.Impl.WpfFormattedTextImpl* t, WpfUtils.WpfFormatProperty property)
   {
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
-    ((IWpfFormattedText)val.Target).ClearInlinesProperty(property__);
+    ((IWpfFormattedText)val.Target).ClearInlinesProperty(property);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -1197,7 +1197,7 @@ internal partial class Module1
       {
         WpfUtils.Impl.WpfFormattedTextImpl* ptr2 = (WpfUtils.Impl.WpfFormattedTextImpl*)AllocateNative(4u);
         bool flag2 = false;
-        WpfUtils.Impl.WpfFormattedTextImpl* wft;
+        WpfUtils.Impl.WpfFormattedTextImpl* textImpl;
         try
         {
           if (ptr2 != null)
@@ -1205,14 +1205,14 @@ internal partial class Module1
             IntPtr ptr3 = new IntPtr(*(int*)t);
             GCHandle val = (GCHandle)ptr3;
             WpfSimpleTextEditor val2 = (WpfSimpleTextEditor)val.Target;
-            wft = ConstructFormattedText(ptr2, val2.Text);
+            textImpl = ConstructFormattedText(ptr2, val2.Text);
             // The flags are set on the null paths too, so the finally blocks free memory only when
             // an exception is leaving.
             flag2 = true;
           }
           else
           {
-            wft = null;
+            textImpl = null;
             flag2 = true;
           }
         }
@@ -1223,7 +1223,7 @@ internal partial class Module1
             delete(ptr2);
           }
         }
-        result = SetFormattedTextImpl(ptr, wft);
+        result = SetFormattedTextImpl(ptr, textImpl);
         flag = true;
       }
       else
