@@ -1,5 +1,5 @@
 // Does the native host's part: makes the native objects the way a host gets them from the module,
-// runs each job once on input of its own, and prints what comes back.
+// calls each of its parts once on input of its own, and prints what comes back.
 using System;
 using Prognoz.P5.WPF.Utils.Text;
 using WpfUtils.Impl;

@@ -61,9 +61,9 @@ internal partial class Module1
   /// <summary>
   /// Returns null when the region is used up, as the callers expect of a failed allocation.
   /// </summary>
-  public unsafe static void* AllocateNative(uint p0)
+  public unsafe static void* AllocateNative(uint requested)
   {
-    uint size = (Math.Max(p0, 1u) + 7u) & ~7u;
+    uint size = (Math.Max(requested, 1u) + 7u) & ~7u;
     lock (HeapLock)
     {
       if (FreeBlocks.TryGetValue(size, out Stack<IntPtr> blocks) && blocks.Count != 0)
@@ -86,21 +86,21 @@ internal partial class Module1
     }
   }
 
-  public unsafe static void delete(void* p0)
+  public unsafe static void delete(void* block)
   {
-    if (p0 == null)
+    if (block == null)
     {
       return;
     }
     lock (HeapLock)
     {
-      uint size = *(uint*)((byte*)p0 - 8);
+      uint size = *(uint*)((byte*)block - 8);
       if (!FreeBlocks.TryGetValue(size, out Stack<IntPtr> blocks))
       {
         blocks = new Stack<IntPtr>();
         FreeBlocks.Add(size, blocks);
       }
-      blocks.Push(new IntPtr(p0));
+      blocks.Push(new IntPtr(block));
     }
   }
 
@@ -108,33 +108,33 @@ internal partial class Module1
   /// A BSTR is its byte length in 4 bytes, then the bytes, then two zero bytes; the pointer given
   /// out is to the bytes.
   /// </summary>
-  public unsafe static char* SysAllocStringByteLen(sbyte* p0, uint p1)
+  public unsafe static char* SysAllocStringByteLen(sbyte* source, uint byteLength)
   {
-    byte* block = (byte*)AllocateNative(p1 + 6u);
+    byte* block = (byte*)AllocateNative(byteLength + 6u);
     if (block == null)
     {
       return null;
     }
-    *(uint*)block = p1;
-    if (p0 != null)
+    *(uint*)block = byteLength;
+    if (source != null)
     {
-      Buffer.MemoryCopy(p0, block + 4, p1, p1);
+      Buffer.MemoryCopy(source, block + 4, byteLength, byteLength);
     }
-    block[4 + p1] = 0;
-    block[5 + p1] = 0;
+    block[4 + byteLength] = 0;
+    block[5 + byteLength] = 0;
     return (char*)(block + 4);
   }
 
-  public unsafe static uint SysStringByteLen(char* p0)
+  public unsafe static uint SysStringByteLen(char* bstr)
   {
-    return (p0 == null) ? 0u : *(uint*)((byte*)p0 - 4);
+    return (bstr == null) ? 0u : *(uint*)((byte*)bstr - 4);
   }
 
-  public unsafe static void SysFreeString(char* p0)
+  public unsafe static void SysFreeString(char* bstr)
   {
-    if (p0 != null)
+    if (bstr != null)
     {
-      delete((byte*)p0 - 4);
+      delete((byte*)bstr - 4);
     }
   }
 
@@ -142,36 +142,36 @@ internal partial class Module1
   /// Returns 0 when copied, 22 (EINVAL) for a null destination or a null source with a count, and
   /// 34 (ERANGE) when the destination is too small. On an error the destination is cleared.
   /// </summary>
-  public unsafe static int memcpy_s(void* p0, uint p1, void* p2, uint p3)
+  public unsafe static int memcpy_s(void* destination, uint destinationSize, void* source, uint count)
   {
-    if (p3 == 0)
+    if (count == 0)
     {
       return 0;
     }
-    if (p0 == null)
+    if (destination == null)
     {
       return 22;
     }
-    if (p2 == null || p1 < p3)
+    if (source == null || destinationSize < count)
     {
-      for (uint i = 0; i < p1; i++)
+      for (uint i = 0; i < destinationSize; i++)
       {
-        ((byte*)p0)[i] = 0;
+        ((byte*)destination)[i] = 0;
       }
-      return (p2 == null) ? 22 : 34;
+      return (source == null) ? 22 : 34;
     }
-    Buffer.MemoryCopy(p2, p0, p1, p3);
+    Buffer.MemoryCopy(source, destination, destinationSize, count);
     return 0;
   }
 
-  public unsafe static void* _encode_pointer(void* p0)
+  public unsafe static void* _encode_pointer(void* pointer)
   {
-    return (void*)((ulong)p0 ^ PointerCookie);
+    return (void*)((ulong)pointer ^ PointerCookie);
   }
 
-  public unsafe static void* _decode_pointer(void* p0)
+  public unsafe static void* _decode_pointer(void* pointer)
   {
-    return (void*)((ulong)p0 ^ PointerCookie);
+    return (void*)((ulong)pointer ^ PointerCookie);
   }
 
   public unsafe static void* _encoded_null()
@@ -186,23 +186,23 @@ internal partial class Module1
   {
   }
 
-  public static void ReportFatalErrorWithException(string p0, Exception p1)
+  public static void ReportFatalErrorWithException(string message, Exception innerException)
   {
-    throw new InvalidOperationException(p0, p1);
+    throw new InvalidOperationException(message, innerException);
   }
 
   /// <summary>
-  /// p0 is the failure being reported and p1 the one that cleaning up after it raised; either may
-  /// be null.
+  /// failure is the one being reported and cleanupFailure the one that cleaning up after it raised;
+  /// either may be null.
   /// </summary>
-  public static void ReportNestedError(Exception p0, Exception p1)
+  public static void ReportNestedError(Exception failure, Exception cleanupFailure)
   {
-    throw new AggregateException("Cleaning up after a failed start failed as well.", new[] { p0, p1 }.Where(e => e != null));
+    throw new AggregateException("Cleaning up after a failed start failed as well.", new[] { failure, cleanupFailure }.Where(e => e != null));
   }
 
-  public static void RegisterUnloadHandler(EventHandler p0)
+  public static void RegisterUnloadHandler(EventHandler handler)
   {
-    AppDomain.CurrentDomain.DomainUnload += p0;
-    AppDomain.CurrentDomain.ProcessExit += p0;
+    AppDomain.CurrentDomain.DomainUnload += handler;
+    AppDomain.CurrentDomain.ProcessExit += handler;
   }
 }
