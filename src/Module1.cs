@@ -813,7 +813,7 @@ internal partial class Module1
     uint num = (uint)(*(int*)color);
     // Splits 0xAARRGGBB back into its four bytes. Each value is cut to 0..255, so no input can
     // push FromArgb out of range.
-    System.Drawing.Color background = System.Drawing.Color.FromArgb((int)(byte)(num >> 24), (int)(byte)(num >> 16), (int)(byte)(num >> 8), (int)(byte)num);
+    System.Drawing.Color background = System.Drawing.Color.FromArgb((byte)(num >> 24), (byte)(num >> 16), (byte)(num >> 8), (byte)num);
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
     var format = ((IWpfFormattedText)val.Target).Format;
@@ -918,7 +918,7 @@ internal partial class Module1
   internal unsafe static void SetFormattedTextForeground(WpfUtils.Impl.WpfFormattedTextImpl* t, Gdiplus.Color* color)
   {
     uint num = (uint)(*(int*)color);
-    System.Drawing.Color foreground = System.Drawing.Color.FromArgb((int)(byte)(num >> 24), (int)(byte)(num >> 16), (int)(byte)(num >> 8), (int)(byte)num);
+    System.Drawing.Color foreground = System.Drawing.Color.FromArgb((byte)(num >> 24), (byte)(num >> 16), (byte)(num >> 8), (byte)num);
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
     var format = ((IWpfFormattedText)val.Target).Format;
@@ -1093,7 +1093,7 @@ internal partial class Module1
   internal unsafe static void SetSelectionBackground(WpfUtils.Impl.WpfTextSelectionImpl* t, Gdiplus.Color* color)
   {
     uint num = (uint)(*(int*)color);
-    System.Drawing.Color value = System.Drawing.Color.FromArgb((int)(byte)(num >> 24), (int)(byte)(num >> 16), (int)(byte)(num >> 8), (int)(byte)num);
+    System.Drawing.Color value = System.Drawing.Color.FromArgb((byte)(num >> 24), (byte)(num >> 16), (byte)(num >> 8), (byte)num);
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
     ((WpfTextSelection)val.Target).Background = value;
@@ -1124,7 +1124,7 @@ internal partial class Module1
   internal unsafe static void SetSelectionForeground(WpfUtils.Impl.WpfTextSelectionImpl* t, Gdiplus.Color* color)
   {
     uint num = (uint)(*(int*)color);
-    System.Drawing.Color value = System.Drawing.Color.FromArgb((int)(byte)(num >> 24), (int)(byte)(num >> 16), (int)(byte)(num >> 8), (int)(byte)num);
+    System.Drawing.Color value = System.Drawing.Color.FromArgb((byte)(num >> 24), (byte)(num >> 16), (byte)(num >> 8), (byte)num);
     IntPtr ptr = new IntPtr(*(int*)t);
     GCHandle val = (GCHandle)ptr;
     ((WpfTextSelection)val.Target).Foreground = value;
